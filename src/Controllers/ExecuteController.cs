@@ -1,0 +1,28 @@
+using Json_API_TelviRen.Helper;
+using Json_API_TelviRen.Models;
+using System.Data.SqlClient;
+using System.Web.Http;
+
+namespace Json_API_TelviRen.Controllers
+{
+    public class ExecuteController : ApiController
+    {
+        public ReturnResultClass Post([FromBody]RequestResultParameterClass obj)
+        {
+            ParametersDBHelper objDB = new ParametersDBHelper();
+            RequestParameterClass objRequestParameterClass = new RequestParameterClass();
+            ReturnResultClass objReturn = new ReturnResultClass();
+            objRequestParameterClass.ApiKey = obj.ApiKey;
+            objRequestParameterClass.SP = obj.SP;
+            StoredProcedure objStoreProcedure = objDB.ValidateKey(objRequestParameterClass);
+
+            if (objStoreProcedure.Message[0] == "OK")
+            {
+                objStoreProcedure = objDB.GetResults(objStoreProcedure, obj);
+                objReturn.Results = objStoreProcedure.ResultTable;
+            }
+            objReturn.Message = objStoreProcedure.Message;
+            return objReturn;
+        }
+    }
+}
