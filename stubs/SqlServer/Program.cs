@@ -232,9 +232,9 @@ namespace SqlServerStandIn
                 }
                 Done(0x0000, 0, 0);
             }
-            catch (MySqlException e)
+            catch (Exception e)
             {
-                Error(e.Number, e.Message);
+                Error(e is MySqlException objMySqlException ? objMySqlException.Number : 50000, e.Message);
             }
         }
 
@@ -248,13 +248,13 @@ namespace SqlServerStandIn
             List<string> nameParts = Regex.Matches(objMatch.Groups["name"].Value, @"\[((?:[^\]]|\]\])*)\]").Select(m => m.Groups[1].Value.Replace("]]", "]")).ToList();
             Dictionary<string, string> values = Regex.Matches(objMatch.Groups["args"].Value, @"@(\w+)\s*=\s*(@\w+)").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value, StringComparer.OrdinalIgnoreCase);
             List<string> order = new List<string>();
-            MySqlCommand objCommand = new MySqlCommand("SELECT PARAMETER_NAME FROM information_schema.PARAMETERS WHERE SPECIFIC_SCHEMA = DATABASE() AND ROUTINE_TYPE = 'PROCEDURE' AND ORDINAL_POSITION > 0 AND SPECIFIC_NAME = @name ORDER BY ORDINAL_POSITION", connection);
-            objCommand.Parameters.AddWithValue("@name", nameParts[nameParts.Count - 1]);
+            MySqlCommand objCommand = new MySqlCommand(ParametersQuery, connection);
+            objCommand.Parameters.AddWithValue("@SPName", nameParts[nameParts.Count - 1]);
             using (MySqlDataReader objReader = objCommand.ExecuteReader())
             {
                 while (objReader.Read())
                 {
-                    order.Add(objReader.GetString(0));
+                    order.Add(objReader.GetString(0).Substring(1));
                 }
             }
             if (order.Count == 0)
