@@ -63,6 +63,9 @@ namespace Json_API_TelviRen.Tests
             JsonElement objAnswer = Post("api/Execute", new { ApiKey, SP = "PriceOrder", ParameterValues = new[] { new[] { "@customer", "Zoë" }, new[] { "@price", "2.50" }, new[] { "@quantity", "12" }, new[] { "@ordered", "2026-01-05" } } });
             Assert.Equal("OK: Data found.", Message(objAnswer));
             Assert.Equal("[[{\"customer\":\"Zoë\",\"amount\":30.00,\"ordered\":\"2026-01-05T00:00:00\",\"due\":\"2026-02-04T00:00:00\"}],[{\"Output0\":30.00}]]", objAnswer.GetProperty("Results").GetRawText());
+            objAnswer = Post("api/Execute", new { ApiKey, SP = "Greet", ParameterValues = new[] { new[] { "@name", "Zoë" } } });
+            Assert.Equal("OK: Data found.", Message(objAnswer));
+            Assert.Equal("[[{\"Output0\":\"Hello Zoë\"}]]", objAnswer.GetProperty("Results").GetRawText());
         }
 
         [Fact]

@@ -12,9 +12,9 @@ namespace Json_API_TelviRen.Controllers
             ParametersDBHelper objDB = new ParametersDBHelper();
             RequestParameterClass objRequestParameterClass = new RequestParameterClass();
             ReturnResultClass objReturn = new ReturnResultClass();
-            objRequestParameterClass.ApiKey = obj.ApiKey;
-            objRequestParameterClass.SP = obj.SP;
-            StoredProcedure objStoreProcedure = objDB.ValidateKey(objRequestParameterClass);
+            objRequestParameterClass.ApiKey = obj?.ApiKey;
+            objRequestParameterClass.SP = obj?.SP;
+            StoredProcedure objStoreProcedure = objDB.ValidateKey(obj == null ? null : objRequestParameterClass);
 
             if (objStoreProcedure.Message[0] == "OK")
             {

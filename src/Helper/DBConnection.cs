@@ -34,17 +34,24 @@ namespace Json_API_TelviRen.Helper
         public static DataSet FillDataSet(String select)
         {
             DataSet ds = new DataSet();
+            SqlConnection conn = null;
             try
             {
-                SqlConnection conn = GetConnection();
+                conn = GetConnection();
                 SqlCommand cmd = new SqlCommand(select, conn);
                 cmd.CommandTimeout = 1800;
                 SqlDataAdapter da = new SqlDataAdapter(cmd);
                 da.Fill(ds);
-                conn.Close();
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                if (conn != null)
+                {
+                    conn.Close();
+                }
             }
             return ds;
         }
@@ -52,19 +59,26 @@ namespace Json_API_TelviRen.Helper
         public static DataSet FillDataSetForProcedure(string procedureName)
         {
             DataSet ds = new DataSet();
+            SqlConnection conn = null;
             try
             {
-                SqlConnection conn = GetConnection();
+                conn = GetConnection();
                 SqlCommand cmd = new SqlCommand(procedureName, conn);
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.CommandTimeout = 1800;
                 SqlDataAdapter da = new SqlDataAdapter(cmd);
                 da.Fill(ds);
-                conn.Close();
             }
 
             catch (Exception)
             {
+            }
+            finally
+            {
+                if (conn != null)
+                {
+                    conn.Close();
+                }
             }
 
             return ds;
@@ -73,13 +87,13 @@ namespace Json_API_TelviRen.Helper
         public static bool InsertData(string command)
         {
             bool returnValue = false;
+            SqlConnection conn = null;
 
             try
             {
-                SqlConnection conn = GetConnection();
+                conn = GetConnection();
                 SqlCommand cmd = new SqlCommand(command, conn);
                 cmd.ExecuteNonQuery();
-                conn.Close();
                 returnValue = true;
             }
             catch (SqlException ex)
@@ -92,6 +106,13 @@ namespace Json_API_TelviRen.Helper
             catch (Exception ee)
             {
                 ee.ToString();
+            }
+            finally
+            {
+                if (conn != null)
+                {
+                    conn.Close();
+                }
             }
             return returnValue;
         }

@@ -146,7 +146,9 @@ namespace Json_API_TelviRen.Helper
                                     objParameter.ParameterType = dr["name2"].ToString();
                                     if (objParameter.ParameterType == "varchar" || objParameter.ParameterType == "nvarchar")
                                     {
-                                        objParameter.ParameterType = objParameter.ParameterType + "(" + dr["max_length"].ToString() + ")";
+                                        // max_length counts bytes, -1 for max; nvarchar takes two bytes a character.
+                                        string length = dr["max_length"].ToString() == "-1" ? "max" : objParameter.ParameterType == "nvarchar" ? (Convert.ToInt32(dr["max_length"]) / 2).ToString() : dr["max_length"].ToString();
+                                        objParameter.ParameterType = objParameter.ParameterType + "(" + length + ")";
                                     }
                                     if (dr["is_output"].ToString() == "True")
                                     {

@@ -1,7 +1,8 @@
 // Stand-in for SQL Server, which can't be had on these machines: a small TDS 7.4 server for Mono's SqlClient that
 // hands every query on to MariaDB, which holds the procedures and does all the work. It speaks only the part of TDS
 // that Json_API_TelviRen's Helper/ParametersDBHelper uses, and rewrites only the two shapes of T-SQL that it sends
-// (the sys.parameters query and the DECLARE/exec batch); any other text goes to MariaDB as it is.
+// (the sys.parameters query, where MariaDB's text types stand for nvarchar(max), and the DECLARE/exec batch); any
+// other text goes to MariaDB as it is.
 // Run: dotnet run -- [port, 1433] [MariaDB server, 127.0.0.1]
 using System.Data.Common;
 using System.Globalization;
@@ -35,7 +36,7 @@ namespace SqlServerStandIn
     {
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private static readonly Regex ExecShape = new Regex(@"^(?<declare>(\s*DECLARE\s+@\w+\s+[^;]*;)*)\s*exec\s+(?<name>\[(?:[^\]]|\]\])*\](?:\.\[(?:[^\]]|\]\])*\])*)(?<args>[^;]*);(?<rest>.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        private const string ParametersQuery = "SELECT CONCAT('@', PARAMETER_NAME) AS name, SPECIFIC_NAME AS name, DATA_TYPE AS name, CHARACTER_MAXIMUM_LENGTH AS max_length, PARAMETER_MODE <> 'IN' AS is_output, ORDINAL_POSITION AS parameter_id FROM information_schema.PARAMETERS WHERE SPECIFIC_SCHEMA = DATABASE() AND ROUTINE_TYPE = 'PROCEDURE' AND ORDINAL_POSITION > 0 AND SPECIFIC_NAME = @SPName ORDER BY ORDINAL_POSITION";
+        private const string ParametersQuery = "SELECT CONCAT('@', PARAMETER_NAME) AS name, SPECIFIC_NAME AS name, IF(DATA_TYPE LIKE '%text', 'nvarchar', DATA_TYPE) AS name, IF(DATA_TYPE LIKE '%text', -1, CHARACTER_MAXIMUM_LENGTH) AS max_length, PARAMETER_MODE <> 'IN' AS is_output, ORDINAL_POSITION AS parameter_id FROM information_schema.PARAMETERS WHERE SPECIFIC_SCHEMA = DATABASE() AND ROUTINE_TYPE = 'PROCEDURE' AND ORDINAL_POSITION > 0 AND SPECIFIC_NAME = @SPName ORDER BY ORDINAL_POSITION";
         private readonly TcpClient client;
         private readonly NetworkStream stream;
         private readonly string mariaDbServer;
@@ -244,6 +245,12 @@ namespace SqlServerStandIn
             if (!objMatch.Success)
             {
                 return text;
+            }
+            // As SQL Server does, a declared character length must be max or a positive number.
+            Match objLength = Regex.Match(objMatch.Groups["declare"].Value, @"char\s*\((?!\s*(?:max|[1-9]\d*)\s*\))\s*([^)]*)\)", RegexOptions.IgnoreCase);
+            if (objLength.Success)
+            {
+                throw new InvalidOperationException("Incorrect syntax near '" + objLength.Groups[1].Value + "'.");
             }
             List<string> nameParts = Regex.Matches(objMatch.Groups["name"].Value, @"\[((?:[^\]]|\]\])*)\]").Select(m => m.Groups[1].Value.Replace("]]", "]")).ToList();
             Dictionary<string, string> values = Regex.Matches(objMatch.Groups["args"].Value, @"@(\w+)\s*=\s*(@\w+)").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value, StringComparer.OrdinalIgnoreCase);

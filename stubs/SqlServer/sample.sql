@@ -14,4 +14,8 @@ BEGIN
     SET amount = price * quantity;
     SELECT customer, amount, ordered, DATE_ADD(ordered, INTERVAL 30 DAY) AS due;
 END//
+CREATE OR REPLACE PROCEDURE Greet(IN name VARCHAR(50), OUT greeting TEXT)
+BEGIN
+    SET greeting = CONCAT('Hello ', name);
+END//
 DELIMITER ;
