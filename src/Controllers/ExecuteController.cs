@@ -14,14 +14,14 @@ namespace Json_API_TelviRen.Controllers
             ReturnResultClass objReturn = new ReturnResultClass();
             objRequestParameterClass.ApiKey = obj?.ApiKey;
             objRequestParameterClass.SP = obj?.SP;
-            StoredProcedure objStoreProcedure = objDB.ValidateKey(obj == null ? null : objRequestParameterClass);
+            StoredProcedure objStoredProcedure = objDB.ValidateKey(obj == null ? null : objRequestParameterClass);
 
-            if (objStoreProcedure.Message[0] == "OK")
+            if (objStoredProcedure.Message[0] == "OK")
             {
-                objStoreProcedure = objDB.GetResults(objStoreProcedure, obj);
-                objReturn.Results = objStoreProcedure.ResultTable;
+                objStoredProcedure = objDB.GetResults(objStoredProcedure, obj);
+                objReturn.Results = objStoredProcedure.ResultTable;
             }
-            objReturn.Message = objStoreProcedure.Message;
+            objReturn.Message = objStoredProcedure.Message;
             return objReturn;
         }
     }

@@ -25,13 +25,13 @@ namespace Json_API_TelviRen.Controllers
         {
             ParametersDBHelper objDB = new ParametersDBHelper();
             ReturnParameterClass objReturn = new ReturnParameterClass();
-            StoredProcedure objStoreProcedure = objDB.ValidateKey(obj);
-            if (objStoreProcedure.Message[0] == "OK")
+            StoredProcedure objStoredProcedure = objDB.ValidateKey(obj);
+            if (objStoredProcedure.Message[0] == "OK")
             {
-                objStoreProcedure = objDB.GetStoredProcedureParameters(objStoreProcedure);
-                objReturn.ParameterList = objStoreProcedure.ParameterList;
+                objStoredProcedure = objDB.GetStoredProcedureParameters(objStoredProcedure);
+                objReturn.ParameterList = objStoredProcedure.ParameterList;
             }
-            objReturn.Message = objStoreProcedure.Message;
+            objReturn.Message = objStoredProcedure.Message;
             return objReturn;
         }
 
