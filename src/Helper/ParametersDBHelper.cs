@@ -208,7 +208,7 @@ namespace Json_API_TelviRen.Helper
                     cmd.Connection = conn;
                     string inParameterSet = "";
                     string declareParameterSet = "";
-                    string selectOutpuString = "";
+                    string selectOutputString = "";
                     string outputParameterSet = "";
                     if (paraValue.ParameterValues.Count > 0)
                     {
@@ -237,7 +237,7 @@ namespace Json_API_TelviRen.Helper
                                 for (int i = 0; i < outputParameter.Count; i++)
                                 {
                                     declareParameterSet = declareParameterSet + "DECLARE " + outputParameter[i].ParameterName + " " + outputParameter[i].ParameterType + ";";
-                                    selectOutpuString = selectOutpuString + "SELECT " + outputParameter[i].ParameterName + " as Output" + i.ToString() + ";";
+                                    selectOutputString = selectOutputString + "SELECT " + outputParameter[i].ParameterName + " as Output" + i.ToString() + ";";
                                     if (inParameterSet != "" && i == 0)
                                     {
                                         outputParameterSet = " , ";
@@ -255,7 +255,7 @@ namespace Json_API_TelviRen.Helper
                         }
                     }
                     string quotedSPName = string.Join(".", (obj.SP_Name ?? "").Split('.').Select(part => "[" + part.Replace("]", "]]") + "]"));
-                    cmd.CommandText = declareParameterSet + "exec " + quotedSPName + " " + inParameterSet + outputParameterSet + "; " + selectOutpuString;
+                    cmd.CommandText = declareParameterSet + "exec " + quotedSPName + " " + inParameterSet + outputParameterSet + "; " + selectOutputString;
                     cmd.CommandType = CommandType.Text;
                     cmd.CommandTimeout = 1800;
                     SqlDataAdapter da = new SqlDataAdapter(cmd);
