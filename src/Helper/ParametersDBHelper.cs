@@ -65,7 +65,7 @@ namespace Json_API_TelviRen.Helper
                     if (apikey.Equals(connection.Name))
                     {
                         IsValidApiKey = true;
-                        connectionString = connection.ConnectionString.ToString();
+                        connectionString = connection.ConnectionString;
                         break;
                     }
                 }
