@@ -50,7 +50,7 @@ namespace Json_API_TelviRen.Helper
             {
                 if (conn != null)
                 {
-                    conn.Close();
+                    CloseSQLConnection(conn);
                 }
             }
             return ds;
@@ -77,7 +77,7 @@ namespace Json_API_TelviRen.Helper
             {
                 if (conn != null)
                 {
-                    conn.Close();
+                    CloseSQLConnection(conn);
                 }
             }
 
@@ -111,7 +111,7 @@ namespace Json_API_TelviRen.Helper
             {
                 if (conn != null)
                 {
-                    conn.Close();
+                    CloseSQLConnection(conn);
                 }
             }
             return returnValue;
